@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.IO;
 using System.Text;
+using System.Globalization;
 
 
 namespace EETHook
@@ -176,10 +177,9 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "celk_trzba", ref stringData))
                 {
-                    // Money attributes are parsed with the current culture, so the decimal
-                    // separator depends on the machine. For example, "12.50" fails or misreads
-                    // under a culture that uses a comma.
-                    eet.Data.celk_trzba = eet.FormatMoney(Decimal.Parse(stringData));  
+                    // Money attributes are written with a decimal dot, whatever the machine's
+                    // culture.
+                    eet.Data.celk_trzba = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));  
                 }
                 
                 stringData = null;
@@ -188,7 +188,7 @@ namespace EETHook
                 // as zero.
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "urceno_cerp_zuct", ref stringData))
                 {
-                    eet.Data.urceno_cerp_zuct = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.urceno_cerp_zuct = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.urceno_cerp_zuctSpecified = true;
                 }
                 else eet.Data.urceno_cerp_zuctSpecified = false;
@@ -196,7 +196,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "cerp_zuct", ref stringData))
                 {
-                    eet.Data.cerp_zuct = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.cerp_zuct = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.cerp_zuctSpecified = true;
                 }
                 else eet.Data.cerp_zuctSpecified = false;
@@ -204,7 +204,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "cest_sluz", ref stringData))
                 {
-                    eet.Data.cest_sluz = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.cest_sluz = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.cest_sluzSpecified = true;
                 }
                 else eet.Data.cest_sluzSpecified = false;
@@ -212,7 +212,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek=ZiskejHodnotuAtributu(ref rootUzel, "zakl_dan1", ref stringData))
                 {
-                    eet.Data.zakl_dan1 = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.zakl_dan1 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.zakl_dan1Specified = true;
                 }
                 else eet.Data.zakl_dan1Specified = false;    
@@ -220,7 +220,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "dan1", ref stringData))
                 {
-                    eet.Data.dan1 = eet.FormatMoney(Decimal.Parse(stringData)); 
+                    eet.Data.dan1 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture)); 
                     eet.Data.dan1Specified = true;
                 }
                 else eet.Data.dan1Specified = false;
@@ -228,7 +228,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek=ZiskejHodnotuAtributu(ref rootUzel, "zakl_dan2", ref stringData))
                 {
-                    eet.Data.zakl_dan2 = eet.FormatMoney(Decimal.Parse(stringData));  
+                    eet.Data.zakl_dan2 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));  
                     eet.Data.zakl_dan2Specified = true;
                 }
                 else eet.Data.zakl_dan2Specified = false;
@@ -236,7 +236,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "dan2", ref stringData))
                 {
-                    eet.Data.dan2 = eet.FormatMoney(Decimal.Parse(stringData));  
+                    eet.Data.dan2 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));  
                     eet.Data.dan2Specified = true;
                 }
                 else eet.Data.dan2Specified = false;
@@ -244,7 +244,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "zakl_dan3", ref stringData))
                 {
-                    eet.Data.zakl_dan3 = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.zakl_dan3 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.zakl_dan3Specified = true; 
                 }
                 else eet.Data.zakl_dan3Specified = false;
@@ -252,7 +252,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek=ZiskejHodnotuAtributu(ref rootUzel, "dan3", ref stringData))
                 {
-                    eet.Data.dan3 = eet.FormatMoney(Decimal.Parse(stringData)); 
+                    eet.Data.dan3 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture)); 
                     eet.Data.dan3Specified = true;
                 }
                 else eet.Data.dan3Specified = false;
@@ -260,7 +260,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "zakl_nepodl_dph", ref stringData))
                 {
-                    eet.Data.zakl_nepodl_dph = eet.FormatMoney(Decimal.Parse(stringData));
+                    eet.Data.zakl_nepodl_dph = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));
                     eet.Data.zakl_nepodl_dphSpecified = true;
                 }
                 else eet.Data.zakl_nepodl_dphSpecified = false;
@@ -268,7 +268,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "pouzit_zboz1", ref stringData))
                 {
-                    eet.Data.pouzit_zboz1 = eet.FormatMoney(Decimal.Parse(stringData));  
+                    eet.Data.pouzit_zboz1 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));  
                     eet.Data.pouzit_zboz1Specified = true;
                 }
                 else eet.Data.pouzit_zboz1Specified = false;
@@ -276,7 +276,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "pouzit_zboz2", ref stringData))
                 {
-                    eet.Data.pouzit_zboz2 = eet.FormatMoney(Decimal.Parse(stringData));   
+                    eet.Data.pouzit_zboz2 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));   
                     eet.Data.pouzit_zboz2Specified = true;
                 }
                 else eet.Data.pouzit_zboz2Specified = false;
@@ -284,7 +284,7 @@ namespace EETHook
                 stringData = null;
                 if (prvek = ZiskejHodnotuAtributu(ref rootUzel, "pouzit_zboz3", ref stringData))
                 {
-                    eet.Data.pouzit_zboz3 = eet.FormatMoney(Decimal.Parse(stringData));    
+                    eet.Data.pouzit_zboz3 = eet.FormatMoney(Decimal.Parse(stringData, CultureInfo.InvariantCulture));    
                     eet.Data.pouzit_zboz3Specified = true;
                 }
                 else eet.Data.pouzit_zboz3Specified = false;
